@@ -26,16 +26,16 @@ public class Configurator {
             case "eq": return Eq(val, c.Value);
             case "ne": return !Eq(val, c.Value);
             case "in": {
-                var arr = c.Value as object[];
-                return arr != null && arr.Any(x => Eq(val, x));
+                var arr = c.Value as System.Collections.IList;
+                return arr != null && arr.Cast<object>().Any(x => Eq(val, x));
             }
             case "gt": return D(val) > D(c.Value);
             case "ge": return D(val) >= D(c.Value);
             case "lt": return D(val) < D(c.Value);
             case "le": return D(val) <= D(c.Value);
             case "between": {
-                var arr = c.Value as object[];
-                return arr != null && arr.Length == 2 && D(val) >= D(arr[0]) && D(val) <= D(arr[1]);
+                var arr = c.Value as System.Collections.IList;
+                return arr != null && arr.Count == 2 && D(val) >= D(arr[0]) && D(val) <= D(arr[1]);
             }
         }
         return false;

@@ -13,6 +13,7 @@ namespace Tortebex.Catalog.GenServer {
         public string outputDir = "";
         public string jobsDir = "";
         public string workDir = "";
+        public string cadExe = "";
         public int queueLimit = 200;
         public int batchLimit = 50;
         public int ratePerMin = 10;
