@@ -120,8 +120,8 @@ namespace Tortebex.Catalog.GenServer {
                     Job j;
                     if (Queue.TryTake(out j, 60000)) {
                         int n = 0;
-                        var items = j.items.Select(i => { var r = new JobItemResult { series = i.series, code = i.code, files = new List<string>() };
-                            r.error = Generate(j.id + "-" + n++, i, r.files); r.ok = r.error == null; return r; }).ToList();
+                        var items = j.items.Select(i => { var r = new JobItemResult { series = i?.series, code = i?.code, files = new List<string>() };
+                            try { r.error = Generate(j.id + "-" + n++, i, r.files); } catch (Exception e) { r.error = e.Message; } r.ok = r.error == null; return r; }).ToList();
                         Save(j.id + ".result.json", new JobResult { ok = items.All(i => i.ok), items = items });
                     }
                     Housekeep();

@@ -23,7 +23,7 @@ public class GenServerTests {
         Directory.CreateDirectory(Path.GetDirectoryName(cfg));
         File.WriteAllText(cfg, Json.Serialize(new GenServerConfig { port = port, apiKey = "k", dataDir = sample + "/series",
             mastersJson = sample + "/masters.json", mastersDir = sample + "/masters", outputDir = "out", jobsDir = "jobs", workDir = "work",
-            batchLimit = 4, cadExe = Path.Combine(root, "stubs/cad.py") }));
+            batchLimit = 5, cadExe = Path.Combine(root, "stubs/cad.py") }));
         new Thread(() => Program.Main(new[] { cfg })) { IsBackground = true }.Start();
         for (var i = 0; i < 100; i++) { try { new TcpClient("127.0.0.1", port).Close(); break; } catch (SocketException) { Thread.Sleep(100); } }
         return port;
@@ -46,7 +46,7 @@ public class GenServerTests {
     public void JobGeneratesFilesAndZip() {
         byte[] b;
         Assert.Equal(200, Call("/jobs", out b, "{items:[" + Item("SFU1204-0300-P-C5", 300, "P", "C5") + "," + Item("SFU1204-0500-N-C5", 500, "N", "C5") + ","
-            + Item("SFU1204-0350-N-C7", 350, "N", "C7") + "," + Item("SFU1204-0200-N-C7", 300, "N", "C7") + "]}"));
+            + Item("SFU1204-0350-N-C7", 350, "N", "C7") + "," + Item("SFU1204-0200-N-C7", 300, "N", "C7") + ",null]}"));
         var job = Json.Deserialize<Job>(Encoding.UTF8.GetString(b));
         var q = "/jobs/" + job.id + "?token=" + job.token;
         int code;
@@ -54,7 +54,8 @@ public class GenServerTests {
         Assert.Equal(200, code);
         var res = Json.Deserialize<JobResult>(Encoding.UTF8.GetString(b));
         Assert.False(res.ok);
-        Assert.Equal(new[] { null, "rule", "grid", "code" }, res.items.Select(i => i.error));
+        Assert.Equal(new[] { null, "rule", "grid", "code" }, res.items.Take(4).Select(i => i.error));
+        Assert.NotNull(res.items[4].error);
         var files = new[] { "SFU1204/SFU1204-0300-P-C5/SFU1204-0300-P-C5.stp", "SFU1204/SFU1204-0300-P-C5/SFU1204-0300-P-C5.pdf" };
         Assert.Equal(files, res.items[0].files);
         Assert.Equal(200, Call("/jobs/" + job.id + "/zip?token=" + job.token, out b));
@@ -69,7 +70,7 @@ public class GenServerTests {
     public void RefusesMissingKeyBigBatchAndWrongToken() {
         byte[] b;
         Assert.Equal(401, Call("/jobs", out b, "{items:[" + Item("x", 300, "N", "C7") + "]}", null));
-        Assert.Equal(400, Call("/jobs", out b, "{items:[" + string.Join(",", Enumerable.Repeat(Item("x", 300, "N", "C7"), 5)) + "]}"));
+        Assert.Equal(400, Call("/jobs", out b, "{items:[" + string.Join(",", Enumerable.Repeat(Item("x", 300, "N", "C7"), 6)) + "]}"));
         Assert.Equal(200, Call("/jobs", out b, "{items:[" + Item("x", 300, "N", "C7") + "]}"));
         Assert.Equal(404, Call("/jobs/" + Json.Deserialize<Job>(Encoding.UTF8.GetString(b)).id + "?token=bad", out b));
     }
