@@ -106,7 +106,7 @@ public static class ParametricEngine {
             foreach (var p in (s.parameters ?? new List<ParameterDef>())) {
                 object a, b;
                 if (!sel.TryGetValue(p.code, out a) || !v.@params.TryGetValue(p.code, out b)) continue;
-                if (p.type == "range") { double da = D(a) - D(b); d += Math.Abs(da); }
+                if (p.type == "range") d += Math.Abs(D(a) - D(b));
                 else { if (!Eq(a, b)) d += 1e6; }   // 离散不等直接远离
             }
             if (best == null || d < bestD - 1e-9 || (Math.Abs(d - bestD) < 1e-9 && string.CompareOrdinal(v.modelCode, best.modelCode) < 0)) { best = v; bestD = d; }
